@@ -420,7 +420,7 @@ namespace Zenrarex.Launcher
         /// create or would silently alter are refused: trailing dot or space, reserved characters,
         /// and device names even with an extension. "com1.log" is refused; "CONSOLE" passes.
         /// </summary>
-        static void ValidateEntry(ZipArchiveEntry entry, string archiveRoot)
+        internal static void ValidateEntry(ZipArchiveEntry entry, string archiveRoot)
         {
             string name = entry.FullName;
             bool firstPartyRoot = name == archiveRoot + "/" ||
