@@ -8,6 +8,17 @@ namespace Launcher.Tests;
 
 public class LauncherScreenTests
 {
+    [Fact]
+    public void UnsupportedSystemShowsTheNotice()
+    {
+        // The tests run on Linux, which the launcher does not support.
+        typeof(LauncherApplication).GetMethod("Boot", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+        StandInPlayer.RunFrame();
+        Assert.Contains("Betriebssystem nicht unterstützt", StandInPlayer.ScreenTexts);
+        Assert.Contains("Dieser Launcher ist für Windows und macOS vorgesehen.", StandInPlayer.ScreenTexts);
+        Assert.Contains("Nicht unterstützt  ·  Launcher 1.1.6", StandInPlayer.ScreenTexts);
+    }
+
     [Theory]
     [InlineData("PVP4EVER launcher", "PVP4EVER Launcher")]
     [InlineData("Zenrarex", "PVP4EVER")]

@@ -58,11 +58,11 @@ public sealed class LauncherApplication : MonoBehaviour {
         platform = Application.platform == RuntimePlatform.WindowsPlayer || Application.platform == RuntimePlatform.WindowsEditor ? "windows-x64" :
                    Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.OSXEditor ? "macos-universal" : null;
         LoadBundledPatchNotes();
-        cache = LauncherUpdateCore.GetLauncherCacheRoot(); stateFile = Path.Combine(cache, "installed.json");
         // The camera only clears the screen to a dark colour. cullingMask 0 renders no objects,
         // and IMGUI draws over it.
         if (Camera.main == null) { Camera launcherCamera = new GameObject("Launcher Background").AddComponent<Camera>(); launcherCamera.tag = "MainCamera"; launcherCamera.clearFlags = CameraClearFlags.SolidColor; launcherCamera.backgroundColor = new Color(.018f, .025f, .045f); launcherCamera.cullingMask = 0; }
         if (platform == null) { status = "Betriebssystem nicht unterstützt"; error = "Dieser Launcher ist für Windows und macOS vorgesehen."; return; }
+        cache = LauncherUpdateCore.GetLauncherCacheRoot(); stateFile = Path.Combine(cache, "installed.json");
         // The lock file is opened with FileShare.None and held until OnDestroy. A second launcher
         // instance fails here and ends in the catch with instanceLock still null, so
         // CheckForUpdates and InstallOrUpdate refuse to run. The backup state file is read only
@@ -93,7 +93,7 @@ public sealed class LauncherApplication : MonoBehaviour {
             if (launcherTarget == null) launcherUpdateError = "Selbstupdate nicht verfügbar · Spielupdates bleiben möglich.";
             else RefreshLauncherUpdateDestination();
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) {
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException or ArgumentException or InvalidOperationException or System.ComponentModel.Win32Exception) {
             Debug.LogWarning("Launcher self-update registration: " + exception.Message);
             launcherUpdateError = "Selbstupdate nicht verfügbar · Spielupdates bleiben möglich.";
         }
@@ -205,14 +205,17 @@ public sealed class LauncherApplication : MonoBehaviour {
         cancellation = new CancellationTokenSource(); CancellationToken token = cancellation.Token;
         // The worker gets fixed references, so later changes to release or artifact do not reach
         // the running installation.
-        ReleaseManifest installingRelease = release; ReleaseArtifact installingArtifact = artifact;
+        ReleaseManifest installingRelease = release; ReleaseArtifact installingArtifact = artifact; InstalledGame previous = installed;
         try {
-            // The worker thread reports through this callback. The loop below reads the same
-            // fields on the main thread under the same lock.
-            installation = Task.Run(() => PackageInstaller.Install(download, cache, installingRelease, installingArtifact, token, (value, text) => {
-                lock (progressLock) { workerProgress = value; workerStatus = text; }
-            }));
             status = "Lade " + installingRelease.version; detail = "Die Datei wird bei Bedarf vollständig geprüft. Bei Abbruch bleibt dein Spiel unverändert.";
+            yield return Download(installingArtifact.url, download, installingArtifact.bytes);
+            // The worker thread reports through this callback. The loop below reads the same
+            // fields on the main thread under the same lock. The state is written only after the
+            // install succeeded; previousBuild names the build before it, so cleanup keeps that one.
+            installation = Task.Run(() => { PackageInstaller.Install(download, cache, installingRelease, installingArtifact, token, (value, text) => {
+                lock (progressLock) { workerProgress = value; workerStatus = text; }
+            });
+            PackageInstaller.WriteAtomic(stateFile, JsonUtility.ToJson(new InstalledGame { version = installingRelease.version, build = installingRelease.build, platform = installingArtifact.platform, executable = installingArtifact.executable, packageSha256 = installingArtifact.sha256, previousBuild = previous == null ? null : previous.build != installingRelease.build ? previous.build : previous.previousBuild })); });
             while (!installation.IsCompleted) {
                 lock (progressLock) {
                     // Eases the bar toward the worker value. Each frame closes 3% of the gap, so
@@ -252,10 +255,12 @@ public sealed class LauncherApplication : MonoBehaviour {
         cancellation = new CancellationTokenSource(); CancellationToken token = cancellation.Token;
         LauncherUpdateManifest updatingRelease = launcherRelease; LauncherUpdateArtifact updatingArtifact = launcherArtifact; LauncherInstallation updatingTarget = launcherTarget;
         try {
+            status = "Lade Launcher " + launcherRelease.version; detail = "Die geprüfte Datei wird verifiziert. Die Vorschau im Extractor wird dabei nicht verändert.";
+            yield return Download(updatingArtifact.url, download, updatingArtifact.bytes);
+            launcherPreparing = true;
             Task<LauncherUpdateJob> preparation = Task.Run(() => LauncherUpdateCore.PrepareUpdate(download, updatingRelease, updatingArtifact, updatingTarget, token, (value, text) => {
                 lock (progressLock) { workerProgress = value; workerStatus = text; }
             }));
-            status = "Lade Launcher " + launcherRelease.version; detail = "Die geprüfte Datei wird verifiziert. Die Vorschau im Extractor wird dabei nicht verändert.";
             while (!preparation.IsCompleted) {
                 lock (progressLock) { progress = Mathf.Lerp(progress, workerProgress, .03f); if (workerStatus != null) { detail = workerStatus; workerStatus = null; } }
                 yield return null;
@@ -279,6 +284,20 @@ public sealed class LauncherApplication : MonoBehaviour {
             // After a handoff, busy stays true until the process exits.
             if (!helperHandoff) { busy = false; selfUpdating = false; }
         }
+    }
+    /// <summary>
+    /// Loads the artifact into path for the worker that follows, with request set while it runs.
+    /// The worker verifies the file, so its messages also cover a failed, short or cancelled
+    /// download.
+    /// </summary>
+    private IEnumerator Download(string url, string path, long bytes) {
+        try { url = LauncherUpdateCore.DownloadUrl(url); Directory.CreateDirectory(Path.GetDirectoryName(path)); }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException) { Debug.LogWarning("Launcher download: " + exception.Message); yield break; }
+        using UnityWebRequest download = UnityWebRequest.Get(url); request = download;
+        download.downloadHandler = new DownloadHandlerFile(path) { removeFileOnAbort = true };
+        UnityWebRequestAsyncOperation operation = download.SendWebRequest();
+        while (!operation.isDone) { receivedBytes = (long)download.downloadedBytes; if (cancelled || download.downloadedBytes > (ulong)bytes) download.Abort(); yield return null; }
+        request = null;
     }
     private void FinishFailure(string message) { busy = false; status = installed != null ? "Installierte Version verfügbar" : "Noch nicht installiert"; detail = ""; error = message; }
     /// <summary>
