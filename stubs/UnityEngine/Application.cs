@@ -38,9 +38,7 @@ namespace UnityEngine
         static readonly object writing = new object();
         static readonly string logFile = CommandLineValue("-logFile");
 
-        public static void Log(object message) { Write(message?.ToString()); }
         public static void LogWarning(object message) { Write("Warning: " + message); }
-        public static void LogError(object message) { Write("Error: " + message); }
         public static void LogException(Exception exception) { Write(exception.ToString()); }
 
         static void Write(string line)

@@ -21,10 +21,10 @@ namespace IxdeVio.Updates
             foreach (var entry in zip.Entries)
             {
                 PackageInstaller.ValidateEntry(entry, artifact.archiveRoot);
-                var parts = entry.FullName.TrimEnd('/').Split('/');
+                var name = entry.FullName.TrimEnd('/'); var parts = name.Split('/');
                 // A single part is the root's own folder entry; ValidateEntry allows no other.
                 if (parts.Length > 1 && Array.IndexOf(allowed, parts[1]) < 0) throw new InvalidDataException("Das Launcher-Paket enthält eine unbekannte Datei.");
-                if (!names.Add(entry.FullName.TrimEnd('/'))) throw new InvalidDataException("Das Launcher-Paket enthält doppelte Dateipfade.");
+                if (!names.Add(name)) throw new InvalidDataException("Das Launcher-Paket enthält doppelte Dateipfade.");
                 total = checked(total + entry.Length);
                 if (total > MaximumExpandedBytes) throw new InvalidDataException("Das entpackte Launcher-Paket ist zu groß.");
                 entries.Add(entry);
