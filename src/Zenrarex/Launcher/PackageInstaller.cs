@@ -343,7 +343,7 @@ namespace Zenrarex.Launcher
                 digest.TransformFinalBlock(Array.Empty<byte>(), 0, 0);
                 string actual = BitConverter.ToString(digest.Hash).Replace("-", "").ToLowerInvariant();
                 if (!string.Equals(actual, artifact.sha256, StringComparison.OrdinalIgnoreCase))
-                    throw new InvalidDataException("Die Prüfsumme stimmt nicht. Das Paket wird nicht installiert.");
+                    throw new CryptographicException("Die Prüfsumme stimmt nicht. Das Paket wird nicht installiert.");
             }
         }
         /// <summary>
