@@ -139,10 +139,10 @@ public sealed class LauncherApplication : MonoBehaviour {
         // up.
         RefreshLauncherUpdateDestination();
         // busy is set before waiting for cleanup, so the progress view replaces the buttons in the
-        // meantime.
-        busy = true;
+        // meantime, and a cancel pressed during the wait stops the check below.
+        busy = true; cancelled = false;
         while (cacheMaintenance is { IsCompleted:false }) yield return null;
-        cancelled = false; error = ""; progress = 0; receivedBytes = 0; launcherRelease = null; launcherArtifact = null; launcherUpdateNotice = ""; status = "Suche nach Updates"; detail = "Spiel und Launcher werden geprüft. Deine Installation bleibt erhalten.";
+        error = ""; progress = 0; receivedBytes = 0; launcherRelease = null; launcherArtifact = null; launcherUpdateNotice = ""; status = "Suche nach Updates"; detail = "Spiel und Launcher werden geprüft. Deine Installation bleibt erhalten.";
         using UnityWebRequest download = UnityWebRequest.Get("https://updates.example/downloads/testing/latest.json");
         using UnityWebRequest launcherDownload = UnityWebRequest.Get("https://updates.example/downloads/testing/launcher-branded-latest.json");
         // Redirects are not followed, so a redirect ends the request without success. Both
