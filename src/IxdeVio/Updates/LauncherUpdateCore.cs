@@ -86,7 +86,7 @@ namespace IxdeVio.Updates
             // For a legacy artifact, the current root name inside each entry name is replaced by
             // the legacy one. Names without it are unchanged.
             return IsLegacy(artifact)
-                ? System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(WindowsEntries, name => name.Replace(ArchiveRoot, LegacyArchiveRoot)))
+                ? WindowsEntries.Select(name => name.Replace(ArchiveRoot, LegacyArchiveRoot)).ToArray()
                 : WindowsEntries;
         }
         /// <summary>
@@ -689,7 +689,7 @@ namespace IxdeVio.Updates
             {
                 foreach (var name in new[] { ArchiveRoot, LegacyArchiveRoot })
                     foreach (var process in Process.GetProcessesByName(name))
-                        using (process) { try { result.Add(Tuple.Create(process.MainModule.FileName, process.Id)); } catch (Exception ex) when (ex is System.ComponentModel.Win32Exception || ex is InvalidOperationException || ex is NotSupportedException) { } }
+                        using (process) { try { result.Add(Tuple.Create(process.MainModule.FileName, process.Id)); } catch (Exception ex) when (ex is Win32Exception || ex is InvalidOperationException || ex is NotSupportedException) { } }
             }
             else if (Platform == Mac)
             {

@@ -276,7 +276,7 @@ public sealed class LauncherApplication : MonoBehaviour {
             // selfUpdating set. The UI then shows only the restart notice, and LaunchGame refuses
             // to start the game.
             helperHandoff = true;
-            Application.Quit(); base.enabled = false;
+            Application.Quit(); enabled = false;
         } finally {
             request = null; installation = null; launcherPreparing = false;
             cancellation?.Dispose(); cancellation = null;
@@ -422,16 +422,16 @@ public sealed class LauncherApplication : MonoBehaviour {
     /// </summary>
     [Serializable] public sealed class PatchNotesDocument { public string version, contentId, title, date; public string[] changes; }
     private const int MaximumPatchNotesBytes = 64 * 1024;
-    private LauncherApplication.PatchNotesDocument patchNotes;
+    private PatchNotesDocument patchNotes;
     private Vector2 patchNotesScroll;
     private UnityWebRequest patchNotesRequest;
     private GUIStyle patchTitleStyle, patchBodyStyle, patchMetaStyle;
 
-    public static LauncherApplication.PatchNotesDocument ParsePatchNotes(string json, string expectedVersion = null) {
+    public static PatchNotesDocument ParsePatchNotes(string json, string expectedVersion = null) {
         // The limit counts UTF-8 bytes, not characters. Empty text is rejected with the same
         // message.
         if (string.IsNullOrEmpty(json) || System.Text.Encoding.UTF8.GetByteCount(json) > MaximumPatchNotesBytes) throw new ArgumentException("Patchnotes überschreiten die erlaubte Größe.");
-        LauncherApplication.PatchNotesDocument document = JsonUtility.FromJson<LauncherApplication.PatchNotesDocument>(json);
+        PatchNotesDocument document = JsonUtility.FromJson<PatchNotesDocument>(json);
         // The version must start with a letter or digit, have at most 64 characters and contain no
         // "..", because FetchPatchNotes puts it into a URL path. When expectedVersion is given, it
         // must match exactly.
@@ -459,7 +459,7 @@ public sealed class LauncherApplication : MonoBehaviour {
             // Results are discarded when the manifest version changed or was cleared while
             // loading.
             if (download.result != UnityWebRequest.Result.Success || download.downloadedBytes > MaximumPatchNotesBytes || release == null || release.version != version) yield break;
-            LauncherApplication.PatchNotesDocument latest = null;
+            PatchNotesDocument latest = null;
             try { latest = ParsePatchNotes(download.downloadHandler.text, version); }
             catch (ArgumentException) { Debug.LogWarning("Online-Patchnotes ungültig; behalte bisherigen Stand."); }
             if (latest != null) {
