@@ -55,8 +55,8 @@ public sealed class LauncherApplication : MonoBehaviour {
         Application.targetFrameRate = 30; QualitySettings.vSyncCount = 0;
         // platform stays null on other systems. Every operation checks it, and the footer shows
         // the unsupported notice.
-        platform = Application.platform == RuntimePlatform.WindowsPlayer || Application.platform == RuntimePlatform.WindowsEditor ? "windows-x64" :
-                   Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.OSXEditor ? "macos-universal" : null;
+        platform = Application.platform == RuntimePlatform.WindowsPlayer || Application.platform == RuntimePlatform.WindowsEditor ? LauncherRelease.Windows :
+                   Application.platform == RuntimePlatform.OSXPlayer || Application.platform == RuntimePlatform.OSXEditor ? LauncherRelease.Mac : null;
         LoadBundledPatchNotes();
         // The camera only clears the screen to a dark colour. cullingMask 0 renders no objects,
         // and IMGUI draws over it.
@@ -84,10 +84,9 @@ public sealed class LauncherApplication : MonoBehaviour {
     private void RegisterSelfUpdateTarget() {
         try {
             string currentExecutable = Process.GetCurrentProcess().MainModule.FileName;
-            // The launcher version "1.1.6" is written as a literal here, in CheckForUpdates and in
-            // OnGUI. All copies have to change together, or the update checks and the footer
-            // disagree.
-            LauncherUpdateCore.ConfirmAppliedUpdate(currentExecutable, "1.1.6");
+            // LauncherRelease.Version serves this acknowledgement, the update checks and the footer.
+            // It has to match the build identity in StreamingAssets/launcher-identity.txt.
+            LauncherUpdateCore.ConfirmAppliedUpdate(currentExecutable, LauncherRelease.Version);
             LauncherUpdateCore.RegisterCurrentInstallation(currentExecutable);
             launcherTarget = LauncherUpdateCore.ValidateInstallation(currentExecutable);
             if (launcherTarget == null) launcherUpdateError = "Selbstupdate nicht verfügbar · Spielupdates bleiben möglich.";
@@ -156,7 +155,7 @@ public sealed class LauncherApplication : MonoBehaviour {
         if (cancelled) { FinishFailure("Prüfung abgebrochen."); request = null; launcherRequest = null; yield break; }
         // A failed launcher check only sets a notice. The game manifest below is still evaluated.
         if (launcherDownload.result == UnityWebRequest.Result.Success && launcherDownload.downloadedBytes <= MaximumManifestBytes) {
-            try { LauncherUpdateManifest latest = JsonUtility.FromJson<LauncherUpdateManifest>(launcherDownload.downloadHandler.text); LauncherUpdateCore.ValidateManifest(latest, platform); if (LauncherUpdateCore.IsNewer(latest.version, "1.1.6")) { launcherRelease = latest; launcherArtifact = LauncherUpdateCore.FindArtifact(latest, platform); launcherUpdateNotice = "Launcher " + latest.version + " verfügbar · " + FormatBytes(launcherArtifact.bytes); } }
+            try { LauncherUpdateManifest latest = JsonUtility.FromJson<LauncherUpdateManifest>(launcherDownload.downloadHandler.text); LauncherUpdateCore.ValidateManifest(latest, platform); if (LauncherUpdateCore.IsNewer(latest.version, LauncherRelease.Version)) { launcherRelease = latest; launcherArtifact = LauncherUpdateCore.FindArtifact(latest, platform); launcherUpdateNotice = "Launcher " + latest.version + " verfügbar · " + FormatBytes(launcherArtifact.bytes); } }
             catch (Exception exception) when (exception is ArgumentException or InvalidDataException) { Debug.LogWarning("Launcher update manifest: " + exception.Message); launcherUpdateNotice = "Launcher-Prüfung fehlgeschlagen · Spielupdates bleiben möglich."; }
         } else launcherUpdateNotice = "Launcher-Updateprüfung gerade nicht erreichbar.";
         // release and artifact are not reset on failure. Values from an earlier successful check
@@ -169,7 +168,7 @@ public sealed class LauncherApplication : MonoBehaviour {
             // An empty minLauncherVersion means there is no minimum. System.Version compares each
             // component as a number, so "1.1.10" is newer than "1.1.6" although it sorts lower as
             // text.
-            launcherTooOld = !string.IsNullOrEmpty(release.minLauncherVersion) && new Version(release.minLauncherVersion) > new Version("1.1.6");
+            launcherTooOld = !string.IsNullOrEmpty(release.minLauncherVersion) && new Version(release.minLauncherVersion) > new Version(LauncherRelease.Version);
             // Launcher states take priority over game states, so a pending launcher update is
             // shown before any game update.
             status = launcherTooOld || CanUpdateLauncher ? "Neue Launcher-Version erforderlich" : IsCurrent ? "Dein Spiel ist aktuell" : installed == null ? "Bereit zur Installation" : "Neue Spielversion verfügbar";
@@ -311,7 +310,7 @@ public sealed class LauncherApplication : MonoBehaviour {
         if (busy || helperHandoff || installed == null || !PackageInstaller.IsInstalled(cache, installed)) { error = "Die Spielinstallation ist unvollständig. Bitte erneut installieren."; return; }
         try {
             string contentRoot = Path.Combine(cache, "Games", installed.build);
-            if (platform == "windows-x64") Process.Start(new ProcessStartInfo { FileName = Path.Combine(contentRoot, "Zenrarex.exe"), WorkingDirectory = contentRoot, UseShellExecute = false });
+            if (platform == LauncherRelease.Windows) Process.Start(new ProcessStartInfo { FileName = Path.Combine(contentRoot, "Zenrarex.exe"), WorkingDirectory = contentRoot, UseShellExecute = false });
             else {
                 // The app bundle is opened as one document.
                 ProcessStartInfo startInfo = new() { FileName = "/usr/bin/open", UseShellExecute = false };
@@ -396,8 +395,8 @@ public sealed class LauncherApplication : MonoBehaviour {
                 if (Button(new Rect(1052,747, 470,42), "NACH UPDATES SUCHEN", false)) StartCoroutine(CheckForUpdates());
             }
         }
-        string buildInformation = platform == "windows-x64" ? "Windows 64-Bit" : platform == "macos-universal" ? "macOS · Intel & Apple Silicon" : "Nicht unterstützt";
-        GUI.Label(new Rect(1052,817, 470,28), buildInformation + "  ·  Launcher 1.1.6", smallStyle);
+        string buildInformation = platform == LauncherRelease.Windows ? "Windows 64-Bit" : platform == LauncherRelease.Mac ? "macOS · Intel & Apple Silicon" : "Nicht unterstützt";
+        GUI.Label(new Rect(1052,817, 470,28), buildInformation + "  ·  Launcher " + LauncherRelease.Version, smallStyle);
         GUI.matrix = original;
     }
     private void VersionRow(Rect rect, string label, string value) { GUI.Label(new Rect(rect.x, rect.y, rect.width, 23), label, smallStyle); GUI.Label(new Rect(rect.x, rect.y + 25, rect.width, 31), value, bodyStyle); }

@@ -111,9 +111,9 @@ namespace Zenrarex.Launcher
             string[] records = File.ReadAllLines(marker);
             if (records.Length != 3 || records[0] != build || !IsHash(records[1]))
                 return false;
-            bool mac = records[2] == LauncherRelease.ExpectedExecutable("macos-universal");
+            bool mac = records[2] == LauncherRelease.ExpectedExecutable(LauncherRelease.Mac);
             if (!mac && records[2] !=
-                LauncherRelease.ExpectedExecutable("windows-x64"))
+                LauncherRelease.ExpectedExecutable(LauncherRelease.Windows))
                 return false;
             string[] required = mac
                 ? new[] { CompleteFile, "Zenrarex.app" }
@@ -209,8 +209,8 @@ namespace Zenrarex.Launcher
         public static void ValidateManifest(ReleaseManifest manifest, string platform)
         {
             if (manifest == null || manifest.schemaVersion != 1 ||
-                manifest.productId != "zenrarex" ||
-                manifest.channel != "testing" ||
+                manifest.productId != LauncherRelease.ProductId ||
+                manifest.channel != LauncherRelease.Channel ||
                 !IsHash(manifest.build) || string.IsNullOrWhiteSpace(manifest.version) ||
                 manifest.version.Length > 80 || manifest.artifacts == null)
                 throw new InvalidDataException("Der Downloadserver meldet keine gültige Spielversion.");
@@ -292,7 +292,7 @@ namespace Zenrarex.Launcher
                 if (!File.Exists(executablePath))
                     throw new InvalidDataException("Im Spielpaket fehlt die Startdatei.");
                 RejectLink(executablePath);
-                if (artifact.platform == "macos-universal")
+                if (artifact.platform == LauncherRelease.Mac)
                     RestoreMacPermissions(extracted, executablePath);
                 // Written before the move, so a release only appears under Games together with its
                 // marker.
